@@ -209,8 +209,8 @@ namespace SyviRen
             } 
             this.config.Add(ConfigList.GetRecord());
  
-            // Only the 256 filler bytes and the length field come before the configs, so an empty
-            // document gives a block of 258 bytes holding 258.
+            // The configs' record keeps its count byte, so an empty document gives a block of 259
+            // bytes holding 259.
             this.config.WriteUInt16(256, this.config.DataList.Count);
            
 
@@ -225,6 +225,9 @@ namespace SyviRen
         }
         public void Import(System.Windows.Forms.ListBox listBox, System.Xml.XPath.XPathDocument document)
         {
+            Create(document.CreateNavigator());
+            listBox.Items.Clear();
+            config.WriteToListBox(listBox, 0, config.DataList.Count, 16);
         }
     }
 }
