@@ -12,13 +12,13 @@ using Xunit;
 public class FirmwareUpdateTests
 {
     StandInBoard board = new StandInBoard();
-    BackgroundWorker worker = new BackgroundWorker();
     FirmWareUpdater updater;
     int progress = 0;
 
     public FirmwareUpdateTests()
     {
         UsbHid.Devices = board;
+        BackgroundWorker worker = new BackgroundWorker();
         updater = new FirmWareUpdater(worker, "");
         worker.ProgressChanged += (sender, e) => progress = e.ProgressPercentage;
     }
