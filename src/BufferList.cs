@@ -44,6 +44,8 @@ namespace SyviRen
         {
             dataList.Clear();
             addr.Clear();
+            readPos = 0;
+            writePos = 0;
         }
 
         // Adds a "subset" to the buffer and marks where it starts.

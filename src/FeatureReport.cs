@@ -23,8 +23,6 @@ namespace SyviRen
             {
                 AddUInt8(0);
             }
-            WritePos = 0;
-            ReadPos = 0;
         }
 
         public void WriteArray(byte[] data, int start, int length)

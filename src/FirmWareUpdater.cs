@@ -159,8 +159,8 @@ namespace SyviRen
         /// </summary>
         int getNumSectors(string fileName)
         {
-            System.IO.FileStream fs2 = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
-            System.IO.StreamReader sr2 = new System.IO.StreamReader(fs2);
+            using System.IO.FileStream fs2 = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
+            using System.IO.StreamReader sr2 = new System.IO.StreamReader(fs2);
 
             int NumSectors = 0;
             while (!sr2.EndOfStream)
@@ -191,8 +191,8 @@ namespace SyviRen
             // throw, but then no progress call is reached.
             int NumSetors = getNumSectors(fileName);
 
-            System.IO.FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
-            System.IO.StreamReader sr = new System.IO.StreamReader(fs);
+            using System.IO.FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
+            using System.IO.StreamReader sr = new System.IO.StreamReader(fs);
             BootloaderCommand.Messages cmdMessage = BootloaderCommand.Messages.Success;
             // Without a loaded XML the key fields stay "?" and are sent as such when keys are
             // requested.

@@ -118,7 +118,8 @@ namespace SyviRen
         void UpdateCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             startUpdateButton.Enabled = true;
-            statusLabel.Text = e.Result.ToString();
+            // A malformed firmware file ends the update with an exception, shown here
+            statusLabel.Text = e.Error != null ? e.Error.Message : e.Result.ToString();
         }
     }
 }
