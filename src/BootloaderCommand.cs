@@ -40,8 +40,7 @@ namespace SyviRen
 
         public static string ErrMsgToString(Messages msg)
         {
-            Messages s = msg;
-            switch (s)
+            switch (msg)
             {
                 case Messages.Success: 
                     return "Success";

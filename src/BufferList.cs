@@ -268,11 +268,9 @@ namespace SyviRen
         {
             SHA256Managed sha256Hash = new SHA256Managed();
             sha256Hash.Initialize();
-            byte[] hash = new byte[32];
             // GetRange throws when start or count fall outside the data.
             var bytes = dataList.GetRange(start, count).ToArray();
-            hash = sha256Hash.ComputeHash(bytes, 0, bytes.Length);
-            return hash;
+            return sha256Hash.ComputeHash(bytes, 0, bytes.Length);
         }
     }
 }

@@ -150,7 +150,6 @@ namespace SyviRen
 
 
             string  str;
-            int val;
 
             // Config header
             ConfigList.SetMark();
@@ -160,8 +159,7 @@ namespace SyviRen
             // dir
             ConfigList.SetMark();
             str = navigator.SelectSingleNode("Header/DirSelectInput").Value;
-            val = xmlKeyWords.DigIO.ToInt(str);
-            ConfigList.AddUInt8(val);
+            ConfigList.AddUInt8(xmlKeyWords.DigIO.ToInt(str));
 
 
 

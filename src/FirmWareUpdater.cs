@@ -144,7 +144,7 @@ namespace SyviRen
         byte [] stringToArray(string line)
         {
             // convert string to uint8 array
-            byte[] buffer = new byte[(int)(line.Length / 2)];
+            byte[] buffer = new byte[line.Length / 2];
                     
             for (int i = 0; i < (line.Length / 2); i++)
             {
@@ -275,10 +275,6 @@ namespace SyviRen
             if (cmdMessage != BootloaderCommand.Messages.Success)
             {
                 return Messages.Failed;
-            }
-            else
-            {
-                String strValidateResult = BootloaderCommand.ErrMsgToString(cmdMessage);
             }
             // The application is started only after validation succeeded; on failure both
             // connections are left open.
