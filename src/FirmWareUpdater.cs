@@ -182,14 +182,14 @@ namespace SyviRen
 
             string serial = "?";
             string group = "?";
-            string aeSkey = "?";
+            string aesKey = "?";
             if (fileName == "") { return Messages.NoFileSet; }
             if (bootloader.Info.Connected == false ) { return Messages.NotConnectedToBootloader; }
 
 
             // If the file holds no '.' lines this is zero and the progress division below would
             // throw, but then no progress call is reached.
-            int NumSetors = getNumSectors(fileName);
+            int NumSectors = getNumSectors(fileName);
 
             using System.IO.FileStream fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
             using System.IO.StreamReader sr = new System.IO.StreamReader(fs);
@@ -200,13 +200,13 @@ namespace SyviRen
             {
                 serial = navigator.SelectSingleNode("/Config/Bootloader/Serialnumber").Value;
                 group = navigator.SelectSingleNode("/Config/Bootloader/UserGroup").Value;
-                aeSkey = navigator.SelectSingleNode("/Config/Bootloader/AesKey").Value;
+                aesKey = navigator.SelectSingleNode("/Config/Bootloader/AesKey").Value;
             }
             
             if (setKeys == true)
             {
                 
-                BootloaderCommand.Messages keyMessage = bootloader.Command.CmdSetKeys(aeSkey, serial, group);
+                BootloaderCommand.Messages keyMessage = bootloader.Command.CmdSetKeys(aesKey, serial, group);
 
                 // handling if keys already written
               
@@ -257,7 +257,7 @@ namespace SyviRen
                     cmdMessage = bootloader.Command.CmdProgFlashAES(buffer);
                     bootloader.Command.CmdClearRam();
                     // With 13 sectors the third one reports 3*100/13 = 23 percent.
-                    backgroundWorker.ReportProgress((counter * 100) / NumSetors);
+                    backgroundWorker.ReportProgress((counter * 100) / NumSectors);
 
                 }
                 // The first failing command stops writing, but validation is still attempted and
